@@ -28,7 +28,7 @@ namespace LethalKeys
         private static readonly System.Random Rng = new System.Random();
         private static bool _suspended;
 
-        private static readonly Dictionary<string, string> DisplayNames =
+        internal static readonly Dictionary<string, string> DisplayNames =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Move"] = "Deplacements",
