@@ -30,8 +30,8 @@ namespace LethalKeys
         internal static string ToPath(string name)
         {
             // Three forms are accepted. Text starting with "<" is a full path and is only
-            // normalized. "mouse/x" becomes "<mouse>/x". Anything else is a keyboard key, so "
-            // Space " gives "<keyboard>/space".
+            // normalized. "mouse/x" becomes "<mouse>/x". Anything else is a keyboard key, so
+            // " Space " gives "<keyboard>/space".
             string n = name.Trim();
             if (n.StartsWith("<"))
                 return Normalize(n);
